@@ -105,7 +105,8 @@ public class PlayerPinSnapTests : IDisposable
     // A game with this test's peer, then frames of 0.25 s (the default SendInterval, 0.5 s, is two).
     private void Frames(bool server, int count)
     {
-        ZNet.instance ??= new ZNet { m_isServer = server, m_peers = { _peer } };
+        ZNet.instance ??= new ZNet { m_peers = { _peer } };
+        ZNet.instance.m_isServer = server;
         for (var i = 0; i < count; i++)
         {
             Time.unscaledDeltaTime = 0.25f;
